@@ -68,6 +68,96 @@ namespace Sage.Data.Pervasive   {
 		}
 
 		/// <summary>
+		/// Turns the filter tokens into filters for the cursor, and the reserved names into settings.
+		/// </summary>
+		/// <param name="tokens">A list of tokens that represents the filter</param>
+		/// <param name="schema">The schema of the table that the filters are for.</param>
+		/// <param name="parameterHash">The list of name/value pairs.</param>
+		/// <param name="rlsSettings">Set to the security fields that __RLS__ names.</param>
+		/// <param name="rnfSettings">Set to the first and last row that __ROWRANGE__ names.</param>
+		/// <param name="pushOverride">Set by __PUSHDOWN__.</param>
+		/// <returns>The filters, or an empty list when the tokens still hold parentheses.</returns>
+		public static ArrayList BuildFilters(ArrayList tokens,
+			IDataFieldSchema schema,
+			Hashtable parameterHash,
+			ref ArrayList rlsSettings,
+			ref DictionaryEntry rnfSettings,
+			ref PushDownOverride pushOverride)   {
+			ArrayList retVal = new ArrayList() ;
+			// Grouping that the cursor can't follow is left to post-filtering of the whole text.
+			foreach (IToken tok in tokens)   {
+				if (tok is OpenParenToken || tok is CloseParenToken)
+					return retVal ;
+			}
+			Regex re = new Regex(@"(?is)^(?'fieldname'\S+?)(\s+(?'operation'NOT\s+LIKE|LIKE)\s+|\s*(?'operation'<>|<=|>=|=|<|>)\s*)(?'fieldvalue'.*)$") ;
+			ValueFilter filter = null ;
+			foreach (IToken tok in tokens)   {
+				if (tok is AndToken || tok is OrToken)   {
+					// A connector belongs to the condition before it; a reserved name gives none.
+					if (filter != null)
+						filter._connector = (tok is AndToken) ? FilterConnector.AND : FilterConnector.OR ;
+					continue ;
+				}
+				filter = null ;
+				Match matches = re.Match(tok.Text) ;
+				if (!matches.Success)
+					throw new FilterBuilderException(String.Format("Invalid condition: {0}", tok.Text)) ;
+				string fieldname = matches.Groups["fieldname"].Value ;
+				string operation = Regex.Replace(matches.Groups["operation"].Value.ToUpper(), @"\s+", " ") ;
+				string fieldvalue = matches.Groups["fieldvalue"].Value ;
+				bool quoted = fieldvalue.Length > 1 && (fieldvalue[0] == '\'' || fieldvalue[0] == '"')
+					&& fieldvalue[fieldvalue.Length - 1] == fieldvalue[0] ;
+				// GetValue hands back the text itself when it is no parameter.
+				object value = quoted ? fieldvalue.Substring(1, fieldvalue.Length - 2) : GetValue(fieldvalue, parameterHash) ;
+				switch (fieldname.ToUpper())   {
+					case "__ROWRANGE__":
+						string[] range = value.ToString().Split(',') ;
+						rnfSettings = new DictionaryEntry(int.Parse(range[0]), int.Parse(range[1])) ;
+						continue ;
+					case "__PUSHDOWN__":
+						pushOverride = (value.ToString().ToUpper() == "ON") ? PushDownOverride.PUSHDOWN_ON : PushDownOverride.PUSHDOWN_OFF ;
+						continue ;
+					case "__RLS__":
+						rlsSettings = new ArrayList() ;
+						foreach (string rlsField in value.ToString().Split(','))
+							rlsSettings.Add(rlsField.Trim()) ;
+						continue ;
+				}
+				filter = new ValueFilter() ;
+				filter._fieldNumber = schema.GetFieldNum(fieldname) ;
+				if (filter._fieldNumber == 0)
+					throw new FilterBuilderException(String.Format("Field {0} does not exist.", fieldname)) ;
+				switch (operation)   {
+					case "=": filter._compareOperator = FilterCompareOperator.EQUAL ; break ;
+					case "<>": filter._compareOperator = FilterCompareOperator.NOTEQUAL ; break ;
+					case "<": filter._compareOperator = FilterCompareOperator.LESSTHAN ; break ;
+					case ">": filter._compareOperator = FilterCompareOperator.GREATERTHAN ; break ;
+					case "<=": filter._compareOperator = FilterCompareOperator.LESSTHANEQ ; break ;
+					case ">=": filter._compareOperator = FilterCompareOperator.GREATERTHANEQ ; break ;
+					case "LIKE": filter._compareOperator = FilterCompareOperator.LIKE ; break ;
+					case "NOT LIKE": filter._compareOperator = FilterCompareOperator.NOTLIKE ; break ;
+				}
+				if (!quoted && value == (object)fieldvalue && schema.GetFieldNum(fieldvalue) != 0)   {
+					// An unquoted name of another field compares the two fields of each record.
+					filter._valueIsFieldNumber = true ;
+					filter._value = schema.GetFieldNum(fieldvalue) ;
+				} else if (filter._compareOperator == FilterCompareOperator.LIKE || filter._compareOperator == FilterCompareOperator.NOTLIKE)   {
+					filter._value = value.ToString() ;
+				} else   {
+					try   {
+						filter._value = Convert.ChangeType(value, schema.GetFieldType(filter._fieldNumber), System.Globalization.CultureInfo.InvariantCulture) ;
+					} catch (Exception ex)   {
+						throw new FilterBuilderException(String.Format("Value {0} does not suit field {1}: {2}", value, fieldname, ex.Message)) ;
+					}
+				}
+				retVal.Add(filter) ;
+			}
+			if (retVal.Count > 0)
+				((ValueFilter)retVal[retVal.Count - 1])._connector = FilterConnector.NONE ;
+			return retVal ;
+		}
+
+		/// <summary>
 		/// Rewrites the filter tokens that belong to the given table and returns them as a filter string.
 		/// </summary>
 		/// <param name="table"></param>

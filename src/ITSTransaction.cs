@@ -1,0 +1,7 @@
+namespace Sage.Data.Pervasive {
+	public interface ITSTransaction {
+		bool BeginTransaction ();
+		bool CommitTransaction ();
+		bool RollbackTransaction ();
+	}
+}

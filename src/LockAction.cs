@@ -1,0 +1,5 @@
+namespace Sage.Data.Pervasive {
+	public enum LockAction {
+		NoLock, LockRecord, UnlockAll
+	}
+}

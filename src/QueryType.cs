@@ -1,0 +1,5 @@
+namespace Sage.Data.Pervasive {
+	public enum QueryType {
+		SELECT, INSERT, UPDATE, DELETE
+	}
+}
