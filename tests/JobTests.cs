@@ -133,14 +133,14 @@ namespace Sage.Data.Pervasive.Tests {
 		{
 			DataBridge bridge = Open (CopyData (), OpenOptions.None, "ANNA");
 			DataTable joined = bridge.ExecuteScan (
-				"ORDERS,CUSTOMERS",
-				"ORDERS.CUST_ID = CUSTOMERS.ID AND CUSTOMERS.REGION = 'EAST'",
+				"CUSTOMERS,ORDERS",
+				"CUSTOMERS.ID = ORDERS.CUST_ID AND CUSTOMERS.REGION = 'EAST'",
 				new Hashtable (),
 				new StringCollection { "ORDERS.ID", "CUSTOMERS.NAME" },
 				LockAction.NoLock);
-			Assert.Equal (new[] { "ORDERS.ID", "CUSTOMERS.NAME" }, joined.Columns.Cast<DataColumn> ().Select (column => column.ColumnName));
+			Assert.Equal (new[] { "CUSTOMERS.NAME", "ORDERS.ID" }, joined.Columns.Cast<DataColumn> ().Select (column => column.ColumnName));
 			Assert.Equal (
-				new[] { "1 Acme Ltd", "3 Acme Ltd", "4 Smith AND Sons" },
+				new[] { "Acme Ltd 1", "Acme Ltd 3", "Smith AND Sons 4" },
 				joined.Rows.Cast<DataRow> ().Select (row => row[0] + " " + row[1]));
 			Assert.Throws<DataBridgeBaseException> (() => bridge.ExecuteScan (
 				"ORDERS,CUSTOMERS", "ORDERS.CUST_ID = CUSTOMERS.ID OR CUSTOMERS.ID = 2", new Hashtable (), new StringCollection (), LockAction.NoLock));
@@ -168,10 +168,10 @@ namespace Sage.Data.Pervasive.Tests {
 			string folder = CopyData ();
 			DataBridge bridge = Open (folder, OpenOptions.AllowWrite, "ANNA");
 			int count;
-			bridge.ExecuteNonQuery ("ORDERS", "", null, new Hashtable { { "ID", 6 }, { "CUST_ID", 4 }, { "ITEM", "Pins" }, { "AMOUNT", 5m } }, QueryType.INSERT, out count);
+			bridge.ExecuteNonQuery ("ORDERS", "", null, new Hashtable { { "ID", 6 }, { "CUST_ID", 4 }, { "AMOUNT", 5m } }, QueryType.INSERT, out count);
 			string copyAmount = "___ITSFieldInfo___" + bridge.GetFieldObject ("ORDERS", "AMOUNT").GetXml ();
 			bridge.ExecuteNonQuery ("ORDERS", "ID = @ID", new Hashtable { { "@ID", 6 } }, new Hashtable { { "PAID", copyAmount } }, QueryType.UPDATE, out count);
-			Assert.Equal (new object[] { 6, 4, "Pins", 5m, 5m }, Scan (bridge, "ORDERS", "ID = 6").Rows[0].ItemArray);
+			Assert.Equal (new object[] { 6, 4, "", 5m, 5m }, Scan (bridge, "ORDERS", "ID = 6").Rows[0].ItemArray);
 			bridge.ExecuteNonQuery ("ORDERS", "PAID < AMOUNT", null, null, QueryType.DELETE, out count);
 			Assert.Equal (3, count);
 			Assert.Throws<InvalidOperationException> (() => bridge.ExecuteNonQuery ("ORDERS", "", null, null, QueryType.SELECT, out count));
