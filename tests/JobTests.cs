@@ -10,7 +10,7 @@ using Sage.Data.Pervasive;
 using Sage.Data.Pervasive.Transactional;
 using Xunit;
 
-namespace Sage.Data.Pervasive.Tests {
+namespace BackEnd.Tests {
 	// One test a job of DataBridge, each on a fresh copy of stubs/data.
 	public class JobTests {
 		internal static string CopyData ()

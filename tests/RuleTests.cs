@@ -7,7 +7,7 @@ using Sage.Data.Pervasive;
 using Sage.Data.Pervasive.Transactional;
 using Xunit;
 
-namespace Sage.Data.Pervasive.Tests {
+namespace BackEnd.Tests {
 	// The rules and branches that the jobs rest on.
 	public class RuleTests {
 		// A cursor as DataBridge gets it, on a fresh copy of stubs/data.
