@@ -110,7 +110,7 @@ namespace Sage.Data.Pervasive.Transactional {
 
 		public int FetchCount ()
 		{
-			return Visible ().Count;
+			return _table.Rows.Cast<DataRow> ().Count (Passes);
 		}
 
 		public void FetchDefaults ()
