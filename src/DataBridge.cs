@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using System.Data;
+using System.Globalization;
 using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -75,6 +76,7 @@ namespace Sage.Data.Pervasive {
 		public void CreateFile (string fileName, string dictionaryName)
 		{
 			_connection.CreateFile (fileName, dictionaryName);
+			_tableCursor.Close ();
 			_tableCursor = _connection.CreateCursor ("ZZ_SCHEMA_TABLES", CursorMode.Indexed, !_open_compatible);
 			_transaction = new Transaction (_connection);
 		}
@@ -363,6 +365,9 @@ namespace Sage.Data.Pervasive {
 				action,
 				ref cursor,
 				ref retrieveDefaults);
+			if (cursor == null) {
+				throw new DataBridgeBaseException ("Unable to create cursor for " + tablename);
+			}
 
 			IDataCursorEx cursorEx = cursor as IDataCursorEx;
 			// A SELECT on an empty table returns the empty, already-shaped table without building
@@ -478,12 +483,16 @@ namespace Sage.Data.Pervasive {
 			try {
 				DataTable returnValue = dataTable.Clone ();
 				StringBuilder builder = new StringBuilder (filters);
-				// Parameter names are replaced with their values as plain text. Strings are quoted
-				// with doubled inner quotes, so "O'Neil" becomes 'O''Neil' for DataTable.Select.
+				// Parameter names are replaced with their values as invariant text. Strings are quoted
+				// with doubled inner quotes, so "O'Neil" becomes 'O''Neil' for DataTable.Select, and
+				// dates are written #MM/dd/yyyy HH:mm:ss#.
 				foreach (DictionaryEntry entry in parameters) {
-					string myValue = entry.Value.ToString ();
+					string myValue = Convert.ToString (entry.Value, CultureInfo.InvariantCulture);
 					if (entry.Value is string) {
 						myValue = String.Format ("'{0}'", ((string) entry.Value).Replace ("'", "''"));
+					}
+					else if (entry.Value is DateTime) {
+						myValue = String.Format (CultureInfo.InvariantCulture, "#{0:MM/dd/yyyy HH:mm:ss}#", entry.Value);
 					}
 					builder.Replace ((string) entry.Key, myValue);
 				}
@@ -530,7 +539,7 @@ namespace Sage.Data.Pervasive {
 				return currentValue;
 			}
 			object returnValue = currentValue;
-			if (currentValue.GetType () == typeof (string)) {
+			if (currentValue is string) {
 				string commandString = (string) currentValue;
 				// An update value of the form "___verb___data" is a command rather than a literal.
 				// For "___ITSFieldInfo___X", the verb is "ITSFieldInfo" and the data "X". Inserts

@@ -174,8 +174,8 @@ namespace Sage.Data.Pervasive   {
 			Regex re;
 			// Alternatives are tried left to right, so NOT LIKE is listed before LIKE. Otherwise
 			// "a NOT LIKE 'x'" would match LIKE with the field name "a NOT".
-			re = new Regex(@"(?i)[ ]*(?'fieldname'.+?)[ ]+(?'operation'NOT LIKE)[ ]+[""']?(?'fieldvalue'.*?)[""']?[ ]*\Z" 
-				+ @"|[ ]*(?'fieldname'.+?)[ ]+(?'operation'LIKE)[ ]+[""']?(?'fieldvalue'.*?)[""']?[ ]*\Z"
+			re = new Regex(@"(?i)[ ]*(?'fieldname'.+?)[ ]+(?'operation'NOT LIKE)[ ]+(?'leftquote'[""']?)(?'fieldvalue'.*?)(?'rightquote'[""']?)[ ]*\Z" 
+				+ @"|[ ]*(?'fieldname'.+?)[ ]+(?'operation'LIKE)[ ]+(?'leftquote'[""']?)(?'fieldvalue'.*?)(?'rightquote'[""']?)[ ]*\Z"
 				+ @"|[ ]*(?'fieldname'.+?)[ ]*(?'operation'[<>=]+)[ ]*(?'leftquote'[""']?)(?'fieldvalue'.*?)(?'rightquote'[""']?)[ ]*\Z") ;
 			
 			// Note: String comparison appears to require the TABLE prefix.  The
@@ -284,8 +284,8 @@ namespace Sage.Data.Pervasive   {
 			Regex re;
 			// Unlike ModifyFiltersForTable, the symbolic operator pattern is tried first here.
 			re = new Regex(@"(?i)[ ]*(?'fieldname'.+?)[ ]*(?'operation'[<>=]+)[ ]*(?'leftquote'[""']?)(?'fieldvalue'.*?)(?'rightquote'[""']?)[ ]*\Z" 
-				+ @"|[ ]*(?'fieldname'.+?)[ ]+(?'operation'NOT LIKE)[ ]+[""']?(?'fieldvalue'.*?)[""']?[ ]*\Z" 
-				+ @"|[ ]*(?'fieldname'.+?)[ ]+(?'operation'LIKE)[ ]+[""']?(?'fieldvalue'.*?)[""']?[ ]*\Z");
+				+ @"|[ ]*(?'fieldname'.+?)[ ]+(?'operation'NOT LIKE)[ ]+(?'leftquote'[""']?)(?'fieldvalue'.*?)(?'rightquote'[""']?)[ ]*\Z" 
+				+ @"|[ ]*(?'fieldname'.+?)[ ]+(?'operation'LIKE)[ ]+(?'leftquote'[""']?)(?'fieldvalue'.*?)(?'rightquote'[""']?)[ ]*\Z");
 			// Note: String comparison appears to require the TABLE prefix.  The 
 			// rest of the code isn't aware of that yet, so don't use this filtering 
 			// with string comparisons until we build that in.

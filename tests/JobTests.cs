@@ -142,6 +142,11 @@ namespace BackEnd.Tests {
 			Assert.Equal (
 				new[] { "Acme Ltd 1", "Acme Ltd 3", "Smith AND Sons 4" },
 				joined.Rows.Cast<DataRow> ().Select (row => row[0] + " " + row[1]));
+			// A quoted LIKE value stays quoted when the filter is split by table.
+			joined = bridge.ExecuteScan (
+				"CUSTOMERS,ORDERS", "CUSTOMERS.ID = ORDERS.CUST_ID AND CUSTOMERS.NAME LIKE '% AND %'",
+				new Hashtable (), new StringCollection { "ORDERS.ID" }, LockAction.NoLock);
+			Assert.Equal (4, Assert.Single (joined.Rows.Cast<DataRow> ())[0]);
 			Assert.Throws<DataBridgeBaseException> (() => bridge.ExecuteScan (
 				"ORDERS,CUSTOMERS", "ORDERS.CUST_ID = CUSTOMERS.ID OR CUSTOMERS.ID = 2", new Hashtable (), new StringCollection (), LockAction.NoLock));
 		}
