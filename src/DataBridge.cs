@@ -365,9 +365,6 @@ namespace Sage.Data.Pervasive {
 				action,
 				ref cursor,
 				ref retrieveDefaults);
-			if (cursor == null) {
-				throw new DataBridgeBaseException ("Unable to create cursor for " + tablename);
-			}
 
 			IDataCursorEx cursorEx = cursor as IDataCursorEx;
 			// A SELECT on an empty table returns the empty, already-shaped table without building
@@ -640,9 +637,9 @@ namespace Sage.Data.Pervasive {
 				selectFields.Clear ();
 			}
 
-			// An unknown table gives a null result and a null cursor.
+			// An unknown table has no cursor.
 			if (!ValidTableName (tablename)) {
-				return resultSet;
+				throw new DataBridgeBaseException ("Unable to create cursor for " + tablename);
 			}
 
 			resultSet = new DataTable (tablename);
