@@ -45,10 +45,9 @@ namespace Sage.Data.Pervasive {
 			// Flags are only set when options are given; otherwise they keep their defaults of
 			// false.
 			if (options != OpenOptions.None) {
-				OpenOptions myOptions = options;
-				_rlsOn = ((myOptions & OpenOptions.ApplySecurity) == OpenOptions.ApplySecurity);
-				_open_compatible = ((myOptions & OpenOptions.SQLCompatible) == OpenOptions.SQLCompatible);
-				_can_write = ((myOptions & OpenOptions.AllowWrite) == OpenOptions.AllowWrite);
+				_rlsOn = ((options & OpenOptions.ApplySecurity) == OpenOptions.ApplySecurity);
+				_open_compatible = ((options & OpenOptions.SQLCompatible) == OpenOptions.SQLCompatible);
+				_can_write = ((options & OpenOptions.AllowWrite) == OpenOptions.AllowWrite);
 			}
 			_connection = ConnectionFactory.CreateConnection (connectiontype);
 			_connection.DatabaseQualifier = PathRegistrar.ResolveUrl (datafolder);
@@ -339,7 +338,7 @@ namespace Sage.Data.Pervasive {
 
 		private string RemoveSpaces (string source)
 		{
-			return source.Replace (" ", "_"); ;
+			return source.Replace (" ", "_");
 		}
 
 		private DataTable ExecuteScan (
@@ -699,8 +698,7 @@ namespace Sage.Data.Pervasive {
 				if (selField.Length > tablename.Length &&
 					selField.IndexOf (".") != NOTFOUND &&
 					selField.Substring (0, selField.IndexOf (".")) == tablename) {
-					string ns = selField.Substring (tablename.Length + 1);
-					newSelectFields.Add (ns);
+					newSelectFields.Add (selField.Substring (tablename.Length + 1));
 				}
 			}
 			// An empty list means all fields. Join key fields are only added when the selection is

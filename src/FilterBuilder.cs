@@ -192,7 +192,7 @@ namespace Sage.Data.Pervasive   {
 					string operation = matches.Groups["operation"].Value.ToUpper() ;
 					// The quotes around the value are put back so that string literals keep them
 					// when the token is rewritten.
-					fieldvalue = @matches.Groups["leftquote"].Value + fieldvalue + @matches.Groups["rightquote"].Value ;
+					fieldvalue = matches.Groups["leftquote"].Value + fieldvalue + matches.Groups["rightquote"].Value ;
 					string fromTable, fromTableCHK ;
 					string leftoverFieldName, leftoverFieldValue ;
 					fromTable = "" ;
@@ -298,7 +298,7 @@ namespace Sage.Data.Pervasive   {
 					string fieldname = matches.Groups["fieldname"].Value ;
 					string fieldvalue = matches.Groups["fieldvalue"].Value ;
 					string operation = matches.Groups["operation"].Value.ToUpper() ;
-					fieldvalue = @matches.Groups["leftquote"].Value + fieldvalue + @matches.Groups["rightquote"].Value ;
+					fieldvalue = matches.Groups["leftquote"].Value + fieldvalue + matches.Groups["rightquote"].Value ;
 
 					string leftoverFieldName, leftoverFieldValue ;
 					string ft1, ft2 ;

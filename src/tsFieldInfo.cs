@@ -108,12 +108,11 @@ namespace Sage.Data.Pervasive
 			}
 			set
 			{
-				string sName = value;
 				// Only the text around the first dot is used, so "a.b.c" sets table "a" and field
 				// "b" and drops "c". A name without a dot keeps the current table name.
-				if (sName.IndexOf(".") != -1) 
+				if (value.IndexOf(".") != -1) 
 				{
-					string[] parts = sName.Split('.');
+					string[] parts = value.Split('.');
 					_tableName = parts[0];
 					_fieldName = parts[1];
 				} 
@@ -201,7 +200,6 @@ namespace Sage.Data.Pervasive
 
 			doc.LoadXml(xml);
 			PropertyInfo p;
-			Type t;
 
 			foreach (XmlNode n in doc.DocumentElement.Attributes) 
 			{
@@ -212,8 +210,7 @@ namespace Sage.Data.Pervasive
 					{
 						// Type.GetType returns null for a name it cannot resolve, so DataType can
 						// come back null and no error is raised.
-						t = Type.GetType(n.Value.ToString());
-						p.SetValue(this,t,new object[0]);
+						p.SetValue(this,Type.GetType(n.Value),new object[0]);
 					} 
 					else 
 					{
