@@ -731,33 +731,33 @@ namespace Sage.Data.Pervasive {
 			recordsAffected = 0;
 			DataTable left = (DataTable) resultSets[0];
 			DataTable right = (DataTable) resultSets[1];
-			StringCollection keepSearching = new StringCollection ();
+			StringCollection leftFields = new StringCollection ();
 			ParenRemover remover = new ParenRemover ();
 
 			ArrayList parsedFilters = remover.Process (filters);
-			string critRet = FilterBuilder.ExtractJoinCriteria (left.TableName, allTables, parsedFilters, ref keepSearching);
+			string critRet = FilterBuilder.ExtractJoinCriteria (left.TableName, allTables, parsedFilters, ref leftFields);
 
 			DataTable myDt = new DataTable ();
 
-			foreach (DataColumn colList in left.Columns) {
+			foreach (DataColumn column in left.Columns) {
 				DataColumn newCol = new DataColumn (
-					string.Format ("{0}.{1}", left.TableName, colList.ColumnName),
-					colList.DataType);
-				newCol.Caption = colList.Caption;
+					string.Format ("{0}.{1}", left.TableName, column.ColumnName),
+					column.DataType);
+				newCol.Caption = column.Caption;
 				myDt.Columns.Add (newCol);
 			}
-			foreach (DataColumn colList in right.Columns) {
+			foreach (DataColumn column in right.Columns) {
 				// The right table's own column names are renamed with the table prefix, so the
 				// join criteria can refer to them as "table.field" in Select.
-				colList.ColumnName = string.Format ("{0}.{1}", right.TableName, colList.ColumnName);
-				DataColumn newCol = new DataColumn (colList.ColumnName, colList.DataType);
-				newCol.Caption = colList.Caption;
+				column.ColumnName = string.Format ("{0}.{1}", right.TableName, column.ColumnName);
+				DataColumn newCol = new DataColumn (column.ColumnName, column.DataType);
+				newCol.Caption = column.Caption;
 				myDt.Columns.Add (newCol);
 			}
 			critRet = critRet.Replace ("&&", "AND");
 			foreach (DataRow lRow in left.Rows) {
 				string critLine = critRet;
-				foreach (string key in keepSearching) {
+				foreach (string key in leftFields) {
 					string s = lRow[key].ToString ().Replace ("'", "''");
 					// Each left-table field reference in the join criteria is replaced with that
 					// row's quoted value, giving one Select on the right table per left row.

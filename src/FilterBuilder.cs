@@ -193,27 +193,27 @@ namespace Sage.Data.Pervasive   {
 					// The quotes around the value are put back so that string literals keep them
 					// when the token is rewritten.
 					fieldvalue = matches.Groups["leftquote"].Value + fieldvalue + matches.Groups["rightquote"].Value ;
-					string fromTable, fromTableCHK ;
+					string valueTable, fieldTable ;
 					string leftoverFieldName, leftoverFieldValue ;
-					fromTable = "" ;
-					fromTableCHK = "" ;
+					valueTable = "" ;
+					fieldTable = "" ;
 					leftoverFieldName = fieldname ;
 					leftoverFieldValue = fieldvalue ;
-					// The fromTable and leftover values are changed only when a prefix matches.
+					// The valueTable and leftover values are changed only when a prefix matches.
 					// Otherwise they keep the unprefixed text set above.
-					bool IsForeignField = FromForeignTable(fieldname, allTables,ref fromTableCHK, ref leftoverFieldName) ;
-					bool IsForeignValue = FromForeignTable(fieldvalue, allTables, ref fromTable, ref leftoverFieldValue) ;
+					bool IsForeignField = FromForeignTable(fieldname, allTables,ref fieldTable, ref leftoverFieldName) ;
+					bool IsForeignValue = FromForeignTable(fieldvalue, allTables, ref valueTable, ref leftoverFieldValue) ;
 					// A field of this table that appears on the value side is still collected so
 					// it gets fetched, even when the condition is dropped.
-					if (IsForeignValue && fromTable == table && !fieldsForTable.Contains(leftoverFieldValue))
+					if (IsForeignValue && valueTable == table && !fieldsForTable.Contains(leftoverFieldValue))
 						fieldsForTable.Add(leftoverFieldValue) ;
-					if (IsForeignField && fromTableCHK == table)   {
+					if (IsForeignField && fieldTable == table)   {
 						if (!fieldsForTable.Contains(leftoverFieldName))
 							fieldsForTable.Add(leftoverFieldName) ;
 						// The condition is kept, with its table prefixes removed, only if the
 						// value is a constant or is from this same table. For example "Orders.Qty
 						// = 5" becomes "Qty = 5".
-						if ((IsForeignValue && fromTable == table) || !IsForeignValue)
+						if ((IsForeignValue && valueTable == table) || !IsForeignValue)
 							tok.Text = leftoverFieldName + " " + operation + " " +  leftoverFieldValue  ;
 						else
 							optimizedTokens.Add(count) ;
@@ -301,22 +301,22 @@ namespace Sage.Data.Pervasive   {
 					fieldvalue = matches.Groups["leftquote"].Value + fieldvalue + matches.Groups["rightquote"].Value ;
 
 					string leftoverFieldName, leftoverFieldValue ;
-					string ft1, ft2 ;
+					string fieldTable, valueTable ;
 					leftoverFieldName = "" ;
 					leftoverFieldValue = "" ;
-					ft1 = "" ;
-					ft2 = "" ;
-					bool IsForeignField = FromForeignTable(fieldname, allTables, ref ft1, ref leftoverFieldName) ;
-					bool IsForeignValue = FromForeignTable(fieldvalue, allTables, ref ft2, ref leftoverFieldValue) ;
+					fieldTable = "" ;
+					valueTable = "" ;
+					bool IsForeignField = FromForeignTable(fieldname, allTables, ref fieldTable, ref leftoverFieldName) ;
+					bool IsForeignValue = FromForeignTable(fieldvalue, allTables, ref valueTable, ref leftoverFieldValue) ;
 					if (IsForeignField)   {
 						if (IsForeignValue)  {
 							// This is a join criteria
-							if (ft1 != ft2)   {
+							if (fieldTable != valueTable)   {
 								// Fields are added without a duplicate check, so a field used in
 								// two join conditions is listed twice.
-								if (ft1 == primarytable)
+								if (fieldTable == primarytable)
 									fieldsFromTable1.Add(leftoverFieldName) ;
-								if (ft2 == primarytable)
+								if (valueTable == primarytable)
 									fieldsFromTable1.Add(leftoverFieldValue) ;
 								joinCriteria.Add(tok.Text) ;
 							}

@@ -20,7 +20,7 @@ namespace Sage.Data.Pervasive
 		{
 			_connection = connection ;
 		}
-		#region ITransaction_TS Members
+		#region ITSTransaction Members
 
 		/// <summary>
 		/// Begins the TS Transaction
