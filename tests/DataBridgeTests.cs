@@ -11,8 +11,8 @@ using Sage.Data.Pervasive.Transactional;
 using Xunit;
 
 namespace BackEnd.Tests {
-	// One test a job of DataBridge, each on a fresh copy of stubs/data.
-	public class JobTests {
+	// One test for each thing DataBridge does, each on a fresh copy of stubs/data.
+	public class DataBridgeTests {
 		internal static string CopyData ()
 		{
 			string folder = Path.Combine (Path.GetTempPath (), Path.GetRandomFileName ());
@@ -248,14 +248,14 @@ namespace BackEnd.Tests {
 		[Fact]
 		public void HelpsCallersWithFilterLists ()
 		{
-			IDataFieldSchema schema = RuleTests.Cursor ("ORDERS").RecordBuffer.FieldSchema;
+			IDataFieldSchema schema = FilterRuleTests.Cursor ("ORDERS").RecordBuffer.FieldSchema;
 			Hashtable parameters = new Hashtable { { "@CUSTOMER", "1" } };
-			ArrayList filters = RuleTests.Build ("CUST_ID = @CUSTOMER AND ITEM = 'Nails'", schema, parameters);
+			ArrayList filters = FilterRuleTests.Build ("CUST_ID = @CUSTOMER AND ITEM = 'Nails'", schema, parameters);
 			Hashtable values = FilterBuilder.GetNameValueHashFromFilterList (filters, schema);
 			Assert.Equal (new object[] { 1, "Nails" }, new[] { values["CUST_ID"], values["ITEM"] });
 			Assert.Same (filters[1], FilterBuilder.GetNameFilterHashFromFilterList (filters, schema)["ITEM"]);
 			Assert.Throws<FilterBuilderException> (
-				() => FilterBuilder.GetNameFilterHashFromFilterList (RuleTests.Build ("ID = 1 OR ID = 2", schema, null), schema));
+				() => FilterBuilder.GetNameFilterHashFromFilterList (FilterRuleTests.Build ("ID = 1 OR ID = 2", schema, null), schema));
 			Assert.Equal ("1", FilterBuilder.GetValue ("@CUSTOMER", parameters));
 			Assert.Equal ("@ORDER", FilterBuilder.GetValue ("@ORDER", parameters));
 			Assert.Equal ("@ORDER", FilterBuilder.GetValue ("@ORDER", null));

@@ -8,13 +8,13 @@ using Sage.Data.Pervasive.Transactional;
 using Xunit;
 
 namespace BackEnd.Tests {
-	// The rules and branches that the jobs rest on.
-	public class RuleTests {
+	// The filter rules and branches that DataBridge rests on.
+	public class FilterRuleTests {
 		// A cursor as DataBridge gets it, on a fresh copy of stubs/data.
 		internal static IDataCursor Cursor (string table)
 		{
 			IDataConnection connection = ConnectionFactory.CreateConnection ("Transactional");
-			connection.DatabaseQualifier = JobTests.CopyData ();
+			connection.DatabaseQualifier = DataBridgeTests.CopyData ();
 			connection.Open ();
 			return connection.CreateCursor (table, CursorMode.Indexed, true);
 		}
@@ -110,9 +110,9 @@ namespace BackEnd.Tests {
 		[Fact]
 		public void QuotesAStringParameterWhenPostFiltering ()
 		{
-			DataBridge bridge = JobTests.Open (JobTests.CopyData (), OpenOptions.None, "ANNA");
+			DataBridge bridge = DataBridgeTests.Open (DataBridgeTests.CopyData (), OpenOptions.None, "ANNA");
 			Hashtable parameters = new Hashtable { { "@NAME", "O'Neil" } };
-			Assert.Equal (new[] { 2, 4 }, JobTests.Ids (JobTests.Scan (bridge, "CUSTOMERS", "(NAME = @NAME OR ID = 4) AND ID > 1", parameters)));
+			Assert.Equal (new[] { 2, 4 }, DataBridgeTests.Ids (DataBridgeTests.Scan (bridge, "CUSTOMERS", "(NAME = @NAME OR ID = 4) AND ID > 1", parameters)));
 		}
 	}
 }
